@@ -166,10 +166,13 @@ static class Tds
       for (int column = 0; column < reader.FieldCount; column++)
       {
         object value = reader.GetValue(column);
-        if (reader.GetFieldType(column) == typeof(int))
-          writer.Write(value is int number ? new byte[] { 4 }.Concat(BitConverter.GetBytes(number)).ToArray() : new byte[] { 0 });
+        if (value is int number)
+        {
+          writer.Write((byte)4);
+          writer.Write(number);
+        }
         else if (value is DBNull)
-          writer.Write((ushort)0xFFFF);
+          writer.Write(reader.GetFieldType(column) == typeof(int) ? new byte[] { 0 } : new byte[] { 0xFF, 0xFF });
         else
         {
           byte[] text = Encoding.Unicode.GetBytes(value.ToString()!);
