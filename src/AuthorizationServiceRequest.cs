@@ -22,6 +22,9 @@ namespace MinoTia.Security.PolicyDecisionPoint
                 {
                     foreach (Lagash.Xacml.Core.Context.AttributeElementReadWrite attribute in subject.Attributes)
                     {
+                        // Only subject-id values name groups; the subject's other attributes are not groups.
+                        if (attribute.AttributeId != "urn:oasis:names:tc:xacml:1.0:subject:subject-id") continue;
+
                         // The separator goes before every value except the first, so the list
                         // never starts or ends with a comma; values from all subjects run
                         // together, e.g. "a", "b" give "a,b".

@@ -41,15 +41,16 @@ namespace MinoTia.Security.PolicyDecisionPoint.Tests
     }
 
     /// <summary>
-    /// Posts a query to the service and returns the decisions of its reply, in order.
+    /// Posts a query to the service and returns the decisions of its reply, in order. Each group is a
+    /// subject with that subject-id, or, where it starts with '&lt;', the attributes of a subject.
     /// </summary>
     public string[] Decide(string service, string header, string[] groups, string resource, params string[] actions)
     {
       string body = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Header>" + header + "</s:Header><s:Body>"
           + "<XACMLAuthzDecisionQuery xmlns=\"urn:oasis:xacml:2.0:saml:protocol:schema:os\"><Request xmlns=\"" + Context + "\">"
-          + string.Concat(groups.Select(group => "<Subject>" + Attribute("subject:subject-id", group) + "</Subject>"))
-          + "<Resource>" + Attribute("resource:resource-id", resource) + "</Resource>"
-          + "<Action>" + string.Concat(actions.Select(action => Attribute("action:action-id", action))) + "</Action>"
+          + string.Concat(groups.Select(group => "<Subject>" + (group.StartsWith("<") ? group : Attribute("1.0:subject:subject-id", group)) + "</Subject>"))
+          + "<Resource>" + Attribute("1.0:resource:resource-id", resource) + "</Resource>"
+          + "<Action>" + string.Concat(actions.Select(action => Attribute("1.0:action:action-id", action))) + "</Action>"
           + "<Environment/></Request></XACMLAuthzDecisionQuery></s:Body></s:Envelope>";
       using (WebClient client = new WebClient())
       {
@@ -60,9 +61,9 @@ namespace MinoTia.Security.PolicyDecisionPoint.Tests
       }
     }
 
-    private static string Attribute(string id, string value)
+    public static string Attribute(string id, string value)
     {
-      return "<Attribute AttributeId=\"urn:oasis:names:tc:xacml:1.0:" + id + "\" DataType=\"http://www.w3.org/2001/XMLSchema#string\"><AttributeValue>" + value + "</AttributeValue></Attribute>";
+      return "<Attribute AttributeId=\"urn:oasis:names:tc:xacml:" + id + "\" DataType=\"http://www.w3.org/2001/XMLSchema#string\"><AttributeValue>" + value + "</AttributeValue></Attribute>";
     }
 
     public void Dispose()
@@ -91,6 +92,9 @@ namespace MinoTia.Security.PolicyDecisionPoint.Tests
     public void RequestServiceTakesTheGroupsOfAllSubjectsAndDecidesEachAction()
     {
       Assert.Equal(new[] { "Permit", "Deny" }, _program.Decide("AuthorizationServiceRequest", "", new[] { "nobody", "readers" }, "doc", "read", "write"));
+      // A subject's attributes other than subject-id name no groups.
+      string readerWithRole = ProgramFixture.Attribute("1.0:subject:subject-id", "readers") + ProgramFixture.Attribute("2.0:subject:role", "writers");
+      Assert.Equal(new[] { "Permit", "Deny" }, _program.Decide("AuthorizationServiceRequest", "", new[] { readerWithRole }, "doc", "read", "write"));
     }
 
     [Fact]
