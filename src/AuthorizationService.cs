@@ -567,8 +567,8 @@ PermitRule policy{0}</Description>
         ActionElementReadWrite actionReadWrite = new ActionElementReadWrite(new AttributeCollection() { actionAttribute }, XacmlVersion.Version20);
 
         context.Request = new RequestElementReadWrite(
-            // Replaces the subjects in the request with the user's role subjects.
-            subjects,
+            // Replaces the subjects in the request with the user's role subjects, unless UseRequestSubject is set.
+            useRequestSubject ? request.Request.Subjects : subjects,
             // Uses the resources in the request unmodified.
             request.Request.Resources,
             // Loads the single action to evaluate.
