@@ -120,11 +120,11 @@ PermitRule policy{0}</Description>
         ResponseElement response = null;
 
         ContextDocument requestContext = GetRequest(request);
-        string resource = ((StringValueBase)requestContext.Request.Resources[0].Attributes[0]).Value;
+        string resource = requestContext.Request.Resources[0].Attributes[0].Value;
         string subject = "";
         foreach (SubjectElementReadWrite subjectReadWrite in requestContext.Request.Subjects)
         {
-          subject = ((StringValueBase)subjectReadWrite.Attributes[0]).Value;
+          subject = subjectReadWrite.Attributes[0].Value;
         }
 
         // Get the groups to which the current user belong.
@@ -142,7 +142,7 @@ PermitRule policy{0}</Description>
             response = BuildResponseElement(Decision.Permit, resource);
           else
           {
-            string action = ((StringValueBase)actionAttribute).Value;
+            string action = actionAttribute.Value;
             ContextDocument context = CloneRequestContext(requestContext, actionAttribute, userSubjectCollection);
             PolicyDocument policy = GetPolicy(subject, action, resource);
 
@@ -413,7 +413,7 @@ PermitRule policy{0}</Description>
         // Loads the original request element
         XACMLAuthzDecisionQueryType xacmlRequest = XACMLAuthzDecisionQueryType.CreateFrom(request.GetReaderAtBodyContents());
         ContextDocumentReadWrite requestReadWrite = new ContextDocumentReadWrite();
-        requestReadWrite.Request = (RequestElementReadWrite)xacmlRequest.Request;
+        requestReadWrite.Request = xacmlRequest.Request;
 
         // Loads the namespaces of the request element.
         requestReadWrite.Namespaces.Add(string.Empty, "urn:oasis:names:tc:xacml:2.0:context");

@@ -9,11 +9,6 @@ namespace Lagash.Xacml.Core
 {
   public enum XacmlVersion { Version20 }
 
-  public abstract class StringValueBase
-  {
-    public string Value { get; protected set; }
-  }
-
   internal static class XmlExtensions
   {
     // Child elements by local name, whatever their namespace.
@@ -26,8 +21,9 @@ namespace Lagash.Xacml.Core
 
 namespace Lagash.Xacml.Core.Context
 {
-  public class AttributeElementReadWrite : StringValueBase
+  public class AttributeElementReadWrite
   {
+    public string Value { get; protected set; }
     public string AttributeId { get; protected set; }
     public string DataType { get; protected set; }
   }
