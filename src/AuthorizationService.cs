@@ -163,8 +163,7 @@ PermitRule policy{0}</Description>
         // Loads the authorization decision object.
         XACMLAuthzDecisionStatementType decisionStatement = new XACMLAuthzDecisionStatementType();
         decisionStatement.Response = BuildResponseElementFromList(responses);        
-        Message outMessage = Message.CreateMessage(request.Version, "", decisionStatement);
-        return outMessage;
+        return Message.CreateMessage(request.Version, "", decisionStatement);
       }
       finally
       {
@@ -254,7 +253,7 @@ PermitRule policy{0}</Description>
         string userGroups = GetGroups(request);
 
         // Initializes the connection to the DB.
-        using (SqlConnection connection = new SqlConnection(Minotia.Configuration.ConfigurationManager.ServiceAppSettings["ConnectionString"]))
+        using (SqlConnection connection = new SqlConnection(_connectionString))
         {
           connection.Open();
 
@@ -428,10 +427,8 @@ PermitRule policy{0}</Description>
         requestStream.Position = 0;
 
         // Loads the request object.
-        ContextDocument requestContext = new ContextDocument(
+        return new ContextDocument(
             new XmlTextReader(requestStream), XacmlVersion.Version20);
-
-        return requestContext;
       }
       finally
       {
@@ -454,16 +451,14 @@ PermitRule policy{0}</Description>
         IWTrace.Entry(MethodBase.GetCurrentMethod(), startTime);
       try
       {
-        string defaultRoot = Minotia.Configuration.ConfigurationManager.ServiceAppSettings["DefaultResourceRoot"];
-
         string[] parts = resource.Split('|');
-        string resourceRoot = parts.Length == 1 ? defaultRoot : parts[0];
+        string resourceRoot = parts.Length == 1 ? _defaultRoot : parts[0];
         string resourceExtension = parts.Length == 1 ? parts[0] : parts[1];
         List<string> roles = new List<string>();
         Dictionary<string, RoleActions> rolesActions = new Dictionary<string, RoleActions>();
 
         // Initializes the connection to the DB.
-        using (SqlConnection connection = new SqlConnection(Minotia.Configuration.ConfigurationManager.ServiceAppSettings["ConnectionString"]))
+        using (SqlConnection connection = new SqlConnection(_connectionString))
         {
           connection.Open();
 
@@ -532,10 +527,7 @@ PermitRule policy{0}</Description>
         policySet.Append(POLICY_SET_END);
 
         // Loads the policy document object.
-        PolicyDocument policyDocument =
-            new PolicyDocument(new XmlTextReader(new StringReader(policySet.ToString())), XacmlVersion.Version20);
-
-        return policyDocument;
+        return new PolicyDocument(new XmlTextReader(new StringReader(policySet.ToString())), XacmlVersion.Version20);
       }
       finally
       {
