@@ -11,12 +11,11 @@ namespace MinoTia.Security.PolicyDecisionPoint
         protected override string GetGroups(Lagash.Xacml.Core.Context.ContextDocument request)
         {
             // Taken before the entry trace so the exit trace measures the whole call.
-            DateTime entryTimer = DateTime.UtcNow;
-            StringBuilder groups;
-            if (IWTrace.IsEntryEnabled) IWTrace.Entry(MethodBase.GetCurrentMethod(), entryTimer);
+            DateTime startTime = DateTime.UtcNow;
+            if (IWTrace.IsEntryEnabled) IWTrace.Entry(MethodBase.GetCurrentMethod(), startTime);
             try
             {
-                groups = new StringBuilder();
+                StringBuilder groups = new StringBuilder();
 
                 foreach (Lagash.Xacml.Core.Context.SubjectElement subject in request.Request.Subjects)
                 {
@@ -38,7 +37,7 @@ namespace MinoTia.Security.PolicyDecisionPoint
             finally
             {
                 // Exit runs in finally so it is traced even when reading the request throws.
-                if (IWTrace.IsExitEnabled) IWTrace.Exit(MethodBase.GetCurrentMethod(), DateTime.UtcNow, entryTimer);
+                if (IWTrace.IsExitEnabled) IWTrace.Exit(MethodBase.GetCurrentMethod(), DateTime.UtcNow, startTime);
             }
         }
     }
